@@ -1,0 +1,14 @@
+/*
+ * Four outcomes; Success, listed first, is value 0 and the enum's default.
+ */
+using System.Net.Http;
+
+namespace PelsaRia.Services;
+
+public enum VmwareInstallerExitOutcome
+{
+    Success,
+    RebootRequired,
+    UserCanceled,
+    Failed
+}
