@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PelsaRia;
+
+public partial class App : Application
+{
+}
