@@ -1,15 +1,19 @@
 /*
- * Probes a remote file with a one-byte ranged GET for its status, content type, full size, file
- * name and strong ETag, and can repeat the probe on network errors with a fixed delay between
- * attempts. Instances made with the parameterless constructor share one static HttpClient that has
- * no overall timeout, so only the CancellationToken stops a request. Static helpers read and write
- * an ETag sidecar file, spot HTML pages saved in place of data, and render sizes, speeds and
- * remaining times as localized text.
+ * Downloads a file into a folder: probes it with a one-byte ranged GET for its status, content
+ * type, full size, file name and strong ETag (repeating the probe on network errors with a fixed
+ * delay), writes it to a ".partial" file beside the final one, resumes that file with a Range
+ * request while its ETag sidecar still matches, retries network drops mid-stream, then renames it,
+ * rejects HTML pages and checks an optional SHA-256. Instances made with the parameterless
+ * constructor share one static HttpClient that has no overall timeout, so only the
+ * CancellationToken stops a request. Static helpers read and write an ETag sidecar file, spot HTML
+ * pages saved in place of data, and render sizes, speeds and remaining times as localized text.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -146,6 +150,132 @@ public sealed class DownloadService
         }
 
         return new RemoteFileMeta(statusCode, contentType, contentLength, resolvedFileName, url, etag);
+    }
+
+    /// <summary>
+    /// Downloads url into downloadDir and returns the saved path. The bytes go to "name.partial"
+    /// (its ETag in "name.partial.etag") and are renamed to the final name once complete, so a file
+    /// under the final name is always whole; a later call resumes the partial file.
+    /// </summary>
+    public async Task<string> DownloadFileAsync(string url, string downloadDir, string defaultFileName, string label,
+        IProgress<DownloadProgressInfo>? progress, Action<string>? onLog = null, CancellationToken ct = default,
+        string? expectedSha256 = null)
+    {
+        long total = 0;
+        void Report(long bytes, string text, double speed = 0, TimeSpan? eta = null) =>
+            progress?.Report(new DownloadProgressInfo(bytes, total, total > 0 ? Math.Min(100, bytes * 100.0 / total) : 0, speed, eta, text));
+
+        Report(0, Loc.DownloadChecking(label));
+        var meta = await GetRemoteMetadataWithRetryAsync(url, defaultFileName, onLog, ct);
+        if (meta.StatusCode >= 400)
+            throw new DownloadHttpException((System.Net.HttpStatusCode)meta.StatusCode, url, Loc.DownloadHttpError(meta.StatusCode, url));
+        if (meta.ContentType.StartsWith("text/html", StringComparison.OrdinalIgnoreCase))
+            throw new IOException(Loc.DownloadUnexpectedHtmlPublic(label));
+
+        Directory.CreateDirectory(downloadDir);
+        total = meta.ContentLength;
+        var path = Path.Combine(downloadDir, meta.FileName);
+        var partPath = path + ".partial";
+        var etagPath = partPath + ".etag";
+
+        if (File.Exists(path) && (total <= 0 || new FileInfo(path).Length == total))
+        {
+            onLog?.Invoke(Loc.DownloadAlreadyPresentLog(path));
+            Report(new FileInfo(path).Length, Loc.DownloadAlreadyPresentStatus);
+        }
+        else
+        {
+            var received = File.Exists(partPath) ? new FileInfo(partPath).Length : 0;
+            // A partial file from another version of the remote file cannot be resumed.
+            if (received > 0 && (ReadSidecarEtag(etagPath) != meta.ETag || (total > 0 && received > total)))
+            {
+                onLog?.Invoke(Loc.DownloadRestartingChangedLog);
+                received = 0;
+            }
+            if (received == 0)
+            {
+                TryDeleteFile(partPath);
+                TryDeleteFile(etagPath);
+                if (meta.ETag is not null) WriteSidecarEtag(etagPath, meta.ETag);
+            }
+            Report(received, received > 0 ? Loc.DownloadResuming(FormatSize(received)) : Loc.DownloadStarting(label, FormatSize(total)));
+
+            var attempt = 1;
+            var watch = Stopwatch.StartNew();
+            var speedBase = received;
+            var lastReport = TimeSpan.Zero;
+            while (total <= 0 || received < total)
+            {
+                try
+                {
+                    using var req = new HttpRequestMessage(HttpMethod.Get, url);
+                    if (received > 0) req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(received, null);
+                    using var resp = await _httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+                    if ((int)resp.StatusCode >= 400)
+                        throw new DownloadHttpException(resp.StatusCode, url, Loc.DownloadHttpError((int)resp.StatusCode, url));
+                    // A server that ignores the range sends the whole file again: start over.
+                    if (received > 0 && resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                        received = speedBase = 0;
+                    await using var input = await resp.Content.ReadAsStreamAsync(ct);
+                    await using var output = new FileStream(partPath, received > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 81920, true);
+                    var buffer = new byte[81920];
+                    int read;
+                    while ((read = await input.ReadAsync(buffer, ct)) > 0)
+                    {
+                        await output.WriteAsync(buffer.AsMemory(0, read), ct);
+                        received += read;
+                        // At most four reports a second, plus the last one.
+                        if (watch.Elapsed - lastReport < TimeSpan.FromMilliseconds(250) && received != total) continue;
+                        lastReport = watch.Elapsed;
+                        var speed = (received - speedBase) / Math.Max(watch.Elapsed.TotalSeconds, 0.001);
+                        TimeSpan? eta = received < total && speed > 0 ? TimeSpan.FromSeconds((total - received) / speed) : null;
+                        var text = total > 0 ? $"{FormatSize(received)} / {FormatSize(total)}" : FormatSize(received);
+                        Report(received, $"{text}  •  {FormatSpeed(speed)}" + (eta is { } left ? Loc.DownloadRemaining(FormatEta(left)) : ""), speed, eta);
+                    }
+                    break;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                {
+                    throw;
+                }
+                catch (Exception ex) when (ex is IOException or HttpRequestException or OperationCanceledException && attempt < MaxNetworkAttempts)
+                {
+                    // The bytes already written stay; the next attempt asks for the rest.
+                    onLog?.Invoke(Loc.DownloadNetworkRetryLog(attempt, MaxNetworkAttempts, ex.Message));
+                    attempt++;
+                    Report(received, Loc.DownloadReconnecting(attempt, MaxNetworkAttempts));
+                    await Task.Delay(RetryDelay, ct);
+                }
+            }
+
+            if (total > 0 && received < total)
+                throw new IOException(Loc.DownloadIncomplete(FormatSize(received), FormatSize(total)));
+            File.Move(partPath, path, overwrite: true);
+            TryDeleteFile(etagPath);
+        }
+
+        if (!File.Exists(path)) throw new FileNotFoundException(Loc.DownloadFileNotFound(path), path);
+        if (IsHtmlFile(path))
+        {
+            TryDeleteFile(path);
+            throw new IOException(Loc.DownloadUnexpectedHtml(label));
+        }
+        var size = new FileInfo(path).Length;
+        if (!string.IsNullOrWhiteSpace(expectedSha256))
+        {
+            Report(size, Loc.DownloadVerifyingIntegrity);
+            string actual;
+            await using (var stream = File.OpenRead(path))
+                actual = Convert.ToHexString(await SHA256.HashDataAsync(stream, ct));
+            if (!actual.Equals(expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                TryDeleteFile(path);
+                throw new FileIntegrityException(Loc.DownloadIntegrityError(label));
+            }
+        }
+        onLog?.Invoke(Loc.DownloadValidated(path));
+        Report(size, Loc.DownloadCompleted);
+        return path;
     }
 
     private async Task<RemoteFileMeta> GetRemoteMetadataWithRetryAsync(string url, string defaultFileName, Action<string>? log, CancellationToken ct)
