@@ -149,7 +149,7 @@ public sealed class DownloadService
             if (match.Success) resolvedFileName = Path.GetFileName(Uri.UnescapeDataString(match.Groups[1].Value));
         }
 
-        return new RemoteFileMeta(statusCode, contentType, contentLength, resolvedFileName, url, etag);
+        return new RemoteFileMeta(statusCode, contentType, contentLength, resolvedFileName, resp.RequestMessage?.RequestUri?.AbsoluteUri ?? url, etag);
     }
 
     /// <summary>
