@@ -494,19 +494,12 @@ public static class Loc
         "La signature numérique de l'installeur VMware Workstation est invalide ou non approuvée. L'installation a été bloquée par sécurité.",
         "La firma digital del instalador de VMware Workstation no es válida o no es de confianza. La instalación se ha bloqueado por seguridad.");
     /// <summary>
-    /// The French variant formats currentVer through currentVersionStr, which returns
-    /// Version.ToString(), so all three show the same text. For example, new Version(17, 5, 0)
-    /// prints "17.5.0". instVer is interpolated directly.
+    /// Both versions print through Version.ToString(), so new Version(17, 5, 0) shows as "17.5.0".
     /// </summary>
     public static string VmwareSkipDowngradeLog(Version instVer, Version currentVer) => T(
         $"Installer ({instVer}) is not newer than installed version ({currentVer}) -> update skipped.",
-        $"L'installeur ({instVer}) n'est pas plus récent que la version installée ({currentVersionStr(currentVer)}) -> mise à jour ignorée.",
+        $"L'installeur ({instVer}) n'est pas plus récent que la version installée ({currentVer}) -> mise à jour ignorée.",
         $"El instalador ({instVer}) no es más reciente que la versión instalada ({currentVer}) -> actualización omitida.");
-    /// <summary>
-    /// Returns Version.ToString(), which prints as many components as the Version was built with,
-    /// for example "17.5" for two or "17.5.0.1234" for four.
-    /// </summary>
-    private static string currentVersionStr(Version v) => v.ToString();
     /// <summary>
     /// These labels are feminine nouns in French and Spanish ("Mise à jour", "Installation",
     /// "Actualización", "Instalación"). That matches the feminine "terminée" and "completada" in
