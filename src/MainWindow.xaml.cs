@@ -98,8 +98,7 @@ public partial class MainWindow : Window
         {
             // Fetched without a log callback or token, so nothing is written to the log and the
             // call cannot be cancelled.
-            var manifest = await _manifestClient.FetchAsync();
-            _cachedManifest = manifest;
+            _cachedManifest = await _manifestClient.FetchAsync();
             // Skipped if an install started meanwhile; that install refreshes the status in its
             // finally block.
             if (!_isRunning) RefreshEnvironmentStatus();
