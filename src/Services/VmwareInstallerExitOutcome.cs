@@ -1,8 +1,6 @@
 /*
  * Four outcomes; Success, listed first, is value 0 and the enum's default.
  */
-using System.Net.Http;
-
 namespace PelsaRia.Services;
 
 public enum VmwareInstallerExitOutcome
